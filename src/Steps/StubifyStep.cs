@@ -44,7 +44,7 @@ namespace AlreTro.Steps
                     continue;
                 }
 
-                if (token.Value == StubAction.Unchanged)
+                if (token.Value == StubAction.None)
                 {
                     continue;
                 }
