@@ -57,7 +57,7 @@ namespace AlreTro
                     var implementation = implementations.Single();
                     if (callvirt.Operand != implementation)
                     {
-                        callvirt.Operand = implementation;
+                        callvirt.Operand = method.Module.ImportReference(implementation);
                     }
                     _virtualCallsRemoved++;
                 }

@@ -263,6 +263,10 @@ namespace Mono.Linker.Steps
 			MarkGenericParameters(method);
 			foreach (var explicitOverride in method.Overrides)
 				MarkMethod(explicitOverride);
+			foreach (var property in method.DeclaringType.Properties.Where(p => p.GetMethod == method || p.SetMethod == method))
+				MarkCustomAttributes(property);
+			foreach (var evt in method.DeclaringType.Events.Where(e => e.AddMethod == method || e.RemoveMethod == method))
+				MarkCustomAttributes(evt);
 
 			if (ShouldParseMethodBody(method))
 				MarkMethodBody(method.Body);
@@ -499,6 +503,10 @@ namespace Mono.Linker.Steps
 			}
 			if (type.HasMethods)
 				SweepMethods(type.Methods);
+			foreach (var property in type.Properties)
+				SweepCustomAttributes(property);
+			foreach (var evt in type.Events)
+				SweepCustomAttributes(evt);
 			foreach (var method in type.Methods)
 			{
 				SweepCustomAttributes(method);

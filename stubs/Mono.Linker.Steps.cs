@@ -186,7 +186,7 @@ namespace Mono.Linker.Steps
 			{
 				return type?.Resolve();
 			}
-			catch (AssemblyResolutionException)
+			catch (Exception e) when (e is AssemblyResolutionException || e is NotSupportedException)
 			{
 				return null;
 			}
@@ -198,7 +198,7 @@ namespace Mono.Linker.Steps
 			{
 				return method.Resolve();
 			}
-			catch (AssemblyResolutionException)
+			catch (Exception e) when (e is AssemblyResolutionException || e is NotSupportedException)
 			{
 				return null;
 			}

@@ -174,7 +174,7 @@ namespace Unity.IL2CPP.Common
 				yield return baseType;
 				TypeDefinition definition;
 				try { definition = baseType.Resolve(); }
-				catch (AssemblyResolutionException) { definition = null; }
+				catch (Exception e) when (e is AssemblyResolutionException || e is NotSupportedException) { definition = null; }
 				baseType = definition?.BaseType;
 			}
 		}

@@ -92,7 +92,12 @@ namespace Lib {
 	public class Square : Shape { public double Side; public Square(double s) { Side = s; } public override double Area() { return Side * Side; } public override string Name() { return ""square""; } }
 	[AttributeUsage(AttributeTargets.All)] public class NoteAttribute : Attribute { public NoteAttribute(string s) {} }
 	[Note(""used"")] public class Counter { static int created; static Counter() { created = 1; } public int Value; public int Unused; public void Inc() { Value++; } public void NeverCalled() {} public static int Created { get { return created; } } }
-	public class Unreached { public void M() {} }
+	public class Unreached { public void M() { new Lib2.Extra(); } }
+	public class Base { public virtual void Hook() {} }
+	public class Derived : Base { public override void Hook() {} }
+	public struct Pair { public int A; public int B; }
+	public class Item {}
+	public class ByName {}
 	public class Disposable : IDisposable { public void Dispose() { Console.WriteLine(""disposed""); } public void Other() {} }
 }";
 
@@ -102,12 +107,15 @@ class App { static void Main() {
 	IShape s = new Square(3); Console.WriteLine(s.Area()); Console.WriteLine(s);
 	var c = new Counter(); c.Inc(); Console.WriteLine(c.Value + "" "" + Counter.Created);
 	using (new Disposable()) {}
+	new Derived(); Console.WriteLine(new Pair().A + "" "" + new System.Collections.Generic.List<Item>().Count);
+	Console.WriteLine(Type.GetType(""Lib.ByName, lib"") != null);
 } }";
 
-		/// <summary>lib.dll and app.exe from LibSource and AppSource.</summary>
+		/// <summary>lib2.dll, lib.dll and app.exe from LibSource and AppSource.</summary>
 		public Linker WithApp()
 		{
-			Compile("lib.dll", LibSource);
+			Compile("lib2.dll", "namespace Lib2 { public class Extra {} }");
+			Compile("lib.dll", LibSource, "-r:lib2.dll");
 			Compile("app.exe", AppSource, "-r:lib.dll");
 			return this;
 		}
