@@ -162,9 +162,9 @@ namespace AlreTro.Steps {
                 return;
             }
 
-            // Skipped when ignoreIfUnreferenced is non-zero and the context already reports an
-            // assembly of this simple name.
-            if (GetIgnoreIfUnreferenced(iterator.Current) && Context.HasAssembly(assembly.Name.Name)) {
+            // Skipped when ignoreIfUnreferenced is non-zero and the context does not already
+            // report an assembly of this simple name.
+            if (GetIgnoreIfUnreferenced(iterator.Current) && !Context.HasAssembly(assembly.Name.Name)) {
                 return;
             }
 
