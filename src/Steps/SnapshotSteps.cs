@@ -19,15 +19,16 @@ namespace AlreTro.Steps
 
 		protected override void Process()
 		{
-			Context.SnapshotOutputDirectory.Combine("arguments.txt").WriteAllText(string.Join(Environment.NewLine, _originalArguments));
+			var snapshot = Context.SnapshotOutputDirectory.EnsureDirectoryExists();
+			snapshot.Combine("arguments.txt").WriteAllText(string.Join(Environment.NewLine, _originalArguments));
 
-			var input = Context.SnapshotOutputDirectory.Combine("input").EnsureDirectoryExists();
+			var input = snapshot.Combine("input").EnsureDirectoryExists();
 			foreach (var assembly in Context.GetAssemblies())
 				File.Copy(assembly.MainModule.FileName, input.Combine(Path.GetFileName(assembly.MainModule.FileName)), true);
 
 			if (LinkerOptions.IncludeLinkXml == null)
 				return;
-			var linkXml = Context.SnapshotOutputDirectory.Combine("linkxml").EnsureDirectoryExists();
+			var linkXml = snapshot.Combine("linkxml").EnsureDirectoryExists();
 			foreach (var file in LinkerOptions.IncludeLinkXml)
 				File.Copy(file, linkXml.Combine(file.FileName), true);
 		}
