@@ -30,7 +30,6 @@ namespace AlreTro.Steps {
         }
 
         protected override void DeleteAssembly(AssemblyDefinition assembly, string directory) {
-            base.DeleteAssembly(assembly, directory);
             // If the target file doesn't exist, there is no associated .dll to delete either.
             string targetFile = GetAssemblyFileName(assembly, directory);
             if (File.Exists(targetFile)) {
@@ -42,6 +41,7 @@ namespace AlreTro.Steps {
                     File.Delete(Path.ChangeExtension(GetAssemblyFileName(assembly, directory), ".dll"));
                 }
             }
+            base.DeleteAssembly(assembly, directory);
         }
 
         /// <summary>
