@@ -162,15 +162,7 @@ namespace Mono.Linker.Steps
 		protected void MarkField(FieldReference reference)
 		{
 			MarkType(reference.DeclaringType);
-			FieldDefinition field;
-			try
-			{
-				field = reference.Resolve();
-			}
-			catch (AssemblyResolutionException)
-			{
-				field = null;
-			}
+			var field = TypeMapStep.Resolve(reference.Resolve);
 			if (field == null)
 			{
 				if (!_context.Resolver.IgnoreUnresolved)

@@ -180,23 +180,18 @@ namespace Mono.Linker.Steps
 			return a.ContainsGenericParameter || b.ContainsGenericParameter || a.FullName == b.FullName;
 		}
 
-		internal static TypeDefinition Resolve(TypeReference type)
-		{
-			try
-			{
-				return type?.Resolve();
-			}
-			catch (Exception e) when (e is AssemblyResolutionException || e is NotSupportedException)
-			{
-				return null;
-			}
-		}
+		internal static TypeDefinition Resolve(TypeReference type) => Resolve(() => type?.Resolve());
 
-		internal static MethodDefinition Resolve(MethodReference method)
+		internal static MethodDefinition Resolve(MethodReference method) => Resolve(method.Resolve);
+
+		/// <summary>
+		/// Null when the reference does not resolve: its assembly is missing, or its module was swept.
+		/// </summary>
+		internal static T Resolve<T>(Func<T> resolve) where T : class
 		{
 			try
 			{
-				return method.Resolve();
+				return resolve();
 			}
 			catch (Exception e) when (e is AssemblyResolutionException || e is NotSupportedException)
 			{

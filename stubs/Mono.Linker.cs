@@ -111,17 +111,7 @@ namespace Mono.Linker
 			return Register(Resolver.Resolve(name, ReaderParameters));
 		}
 
-		public TypeDefinition Resolve(TypeReference type)
-		{
-			try
-			{
-				return type.Resolve();
-			}
-			catch (AssemblyResolutionException)
-			{
-				return null;
-			}
-		}
+		public TypeDefinition Resolve(TypeReference type) => TypeMapStep.Resolve(type);
 
 		/// <summary>
 		/// An assembly seen for the first time gets its symbols and its action.

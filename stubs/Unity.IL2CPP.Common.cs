@@ -107,8 +107,6 @@ namespace Unity.IL2CPP.Common
 	public interface IAssemblyResolver
 	{
 		IEnumerable<NPath> GetSearchDirectories();
-		AssemblyDefinition Resolve(AssemblyNameReference name);
-		bool IsAssemblyCached(AssemblyNameReference name);
 	}
 
 	public interface IAssemblyLoader
@@ -169,14 +167,8 @@ namespace Unity.IL2CPP.Common
 		/// <summary>The base type chain, as far as it resolves.</summary>
 		static IEnumerable<TypeReference> BaseTypes(TypeDefinition type)
 		{
-			for (var baseType = type.BaseType; baseType != null; )
-			{
+			for (var baseType = type.BaseType; baseType != null; baseType = Mono.Linker.Steps.TypeMapStep.Resolve(baseType)?.BaseType)
 				yield return baseType;
-				TypeDefinition definition;
-				try { definition = baseType.Resolve(); }
-				catch (Exception e) when (e is AssemblyResolutionException || e is NotSupportedException) { definition = null; }
-				baseType = definition?.BaseType;
-			}
 		}
 	}
 }
