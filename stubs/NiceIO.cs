@@ -38,7 +38,7 @@ namespace NiceIO
 				Directory.Delete(_path, true);
 		}
 
-		public void WriteAllText(string text) => File.WriteAllText(_path, text);
+		public void WriteAllText(string text) => File.WriteAllText(EnsureParentDirectoryExists()._path, text);
 
 		public NPath EnsureDirectoryExists()
 		{

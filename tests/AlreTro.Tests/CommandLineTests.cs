@@ -1,3 +1,5 @@
+using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace AlreTro.Tests
@@ -64,6 +66,29 @@ namespace AlreTro.Tests
 			Assert.Equal(1, linker.Run("-o", "out"));
 			Assert.Contains("Error: No resolver was created (use --include-link-xml, --include-assembly or --include-x-api)", linker.Output);
 			Assert.Contains("--search-directory", linker.Output);
+		}
+
+		[Fact]
+		public void PauseWaitsForTheMarkerInANewOutputFolderAtTheStartAndTheEnd()
+		{
+			var linker = new Linker().WithApp();
+			var marker = linker.Path_("out/AlreTro-DeleteToResume.txt");
+			using (var process = linker.StartLink("-a", "app.exe", "--enable-pause"))
+			{
+				foreach (var outputWritten in new[] { false, true })
+				{
+					while (!File.Exists(marker))
+					{
+						Assert.False(process.HasExited);
+						Thread.Sleep(100);
+					}
+					Assert.Equal(outputWritten, linker.Exists("out/app.exe"));
+					File.Delete(marker);
+				}
+				Assert.True(process.WaitForExit(60000));
+				Assert.Equal(0, process.ExitCode);
+			}
+			Assert.Contains("Shape:square", linker.RunProgram("out/app.exe"));
 		}
 	}
 }

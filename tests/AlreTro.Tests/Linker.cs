@@ -62,7 +62,12 @@ namespace AlreTro.Tests
 		/// <summary>Runs a program under Mono and returns what it printed.</summary>
 		public string RunProgram(string path) => Start("mono", Path.GetDirectoryName(Path_(path)), Quote(Path_(path))).Item2;
 
-		public int Link(params string[] args) => Run(new[] { "-d", ClassLibrary, "-o", "out", "-l", "none" }.Concat(args).ToArray());
+		public int Link(params string[] args) => Run(LinkArgs(args));
+
+		/// <summary>Starts AlreTro linking as Link does, without waiting for it to end.</summary>
+		public Process StartLink(params string[] args) => Process.Start(Info("mono", Dir, string.Join(" ", new[] { Exe }.Concat(LinkArgs(args)).Select(Quote))));
+
+		static string[] LinkArgs(string[] args) => new[] { "-d", ClassLibrary, "-o", "out", "-l", "none" }.Concat(args).ToArray();
 
 		public AssemblyDefinition Read(string path) => AssemblyDefinition.ReadAssembly(new MemoryStream(File.ReadAllBytes(Path_(path))));
 
@@ -74,8 +79,7 @@ namespace AlreTro.Tests
 
 		static Tuple<int, string> Start(string program, string dir, string args)
 		{
-			var info = new ProcessStartInfo(program, args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-			using (var process = Process.Start(info))
+			using (var process = Process.Start(Info(program, dir, args)))
 			{
 				var error = process.StandardError.ReadToEndAsync();
 				var output = process.StandardOutput.ReadToEnd();
@@ -83,6 +87,8 @@ namespace AlreTro.Tests
 				return Tuple.Create(process.ExitCode, output + error.Result);
 			}
 		}
+
+		static ProcessStartInfo Info(string program, string dir, string args) => new ProcessStartInfo(program, args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
 
 		public const string LibSource = @"
 using System;
