@@ -55,7 +55,7 @@ namespace AlreTro
                     if (implementations.Count() != 1)
                         continue;
                     var implementation = implementations.Single();
-                    if (callvirt.Operand != implementation)
+                    if (methodDefinition != implementation)
                     {
                         callvirt.Operand = method.Module.ImportReference(implementation);
                     }

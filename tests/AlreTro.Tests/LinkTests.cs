@@ -106,12 +106,12 @@ public class Callbacks { [AOT.MonoPInvokeCallback(typeof(Callbacks))] public sta
 		public void CustomStepsGoWhereTheSpecSays()
 		{
 			var linker = new Linker();
-			linker.Compile("lib.dll", "namespace Lib { public class Greeter { public virtual string Hello() { return \"hi\"; } } }");
-			linker.Compile("app.exe", "class App { static void Main() { System.Console.WriteLine(new Lib.Greeter().Hello()); } }", "-r:lib.dll");
+			linker.Compile("lib.dll", "namespace Lib { public class Greeter { public virtual string Hello() { return \"hi\"; } } public class Box<T> { T v; public Box(T v) { this.v = v; } public virtual T Get() { return v; } } }");
+			linker.Compile("app.exe", "class App { static void Main() { System.Console.WriteLine(new Lib.Greeter().Hello() + new Lib.Box<int>(5).Get()); } }", "-r:lib.dll");
 
 			Assert.Equal(0, linker.Link("-a", "app.exe", "-s", "-UnityMarkStep:AlreTro.DevirtualizeStep,AlreTro"));
-			Assert.Contains("REPORT:\nfinalizedMethods:1\nvirtualCallsRemoved:1", linker.Output);
-			Assert.Equal("hi\n", linker.RunProgram("out/app.exe"));
+			Assert.Contains("REPORT:\nfinalizedMethods:2\nvirtualCallsRemoved:2", linker.Output);
+			Assert.Equal("hi5\n", linker.RunProgram("out/app.exe"));
 			Assert.Equal(0, linker.Link("-a", "app.exe", "-s", "AlreTro.DevirtualizeStep,AlreTro", "-o", "appended"));
 			Assert.Contains("REPORT:", linker.Output);
 			Assert.Equal(1, linker.Link("-a", "app.exe", "-s", "AlreTro.NoSuchStep,AlreTro"));
