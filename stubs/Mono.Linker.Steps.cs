@@ -237,7 +237,7 @@ namespace Mono.Linker.Steps
 					foreach (var explicitOverride in method.Overrides.ToArray())
 					{
 						var resolved = TypeMapStep.Resolve(explicitOverride);
-						if (resolved == null || Removed(resolved))
+						if (Removed(resolved))
 							method.Overrides.Remove(explicitOverride);
 					}
 				}

@@ -100,6 +100,8 @@ namespace AlreTro.Steps
 				attributes |= MethodAttributes.Static;
 			if (type.IsInterface)
 				attributes |= MethodAttributes.Virtual | MethodAttributes.NewSlot | MethodAttributes.Abstract;
+			else if (type.IsAbstract && reference.HasThis && reference.Name != ".ctor")
+				attributes |= MethodAttributes.Virtual | MethodAttributes.NewSlot;
 			if (reference.Name == ".ctor" || reference.Name == ".cctor")
 				attributes |= MethodAttributes.SpecialName | MethodAttributes.RTSpecialName;
 

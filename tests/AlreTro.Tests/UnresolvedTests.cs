@@ -17,11 +17,13 @@ namespace AlreTro.Tests
 				public class Helper { public static int Present() { return 2; } public static int Missing(int x) { return x; } }
 				public interface IFoo { void N(); }
 				public class Impl : IFoo { public virtual void N() { System.Console.WriteLine(""N""); } }
+				public abstract class Shape { public abstract string Area(); }
 				public class Base {} }");
 			linker.Compile("v2/lib.dll", @"namespace Lib {
 				public class Helper { public static int Present() { return 2; } }
 				public interface IFoo { }
-				public class Impl : IFoo { public virtual void N() { System.Console.WriteLine(""N""); } public void Other() {} } }");
+				public class Impl : IFoo { public virtual void N() { System.Console.WriteLine(""N""); } public void Other() {} }
+				public abstract class Shape { } }");
 			linker.Compile("app.exe", @"class App { static void Main() {
 				System.Console.WriteLine(Lib.Helper.Present());
 				Lib.IFoo f = new Lib.Impl(); f.N();
@@ -54,6 +56,12 @@ namespace AlreTro.Tests
 			Assert.Equal("throw", missing.Body.Instructions.Last().OpCode.Name);
 			Assert.Equal(new[] { ".ctor", "N" }, linker.Type("out/lib.dll", "Lib.Impl").Methods.Select(m => m.Name).ToArray());
 			Assert.StartsWith("2\nN\nError: called method System.Int32 Lib.Helper::Missing(System.Int32) that was stubbed", linker.RunProgram("out/app.exe"));
+
+			linker.Compile("impl.exe", @"class X : Lib.IFoo { void Lib.IFoo.N() { System.Console.WriteLine(""XN""); } }
+				class Sq : Lib.Shape { public override string Area() { return ""sq""; } }
+				class App { static void Main() { Lib.IFoo f = new X(); f.N(); Lib.Shape s = new Sq(); System.Console.WriteLine(s.Area()); } }", "-r:v1/lib.dll");
+			Assert.Equal(0, linker.Link("-a", "impl.exe", "-d", "v2", "--skip-unresolved", "-o", "impl"));
+			Assert.Equal("XN\nsq\n", linker.RunProgram("impl/impl.exe"));
 		}
 
 		[Fact]
