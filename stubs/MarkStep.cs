@@ -41,6 +41,7 @@ namespace Mono.Linker.Steps
 			foreach (var assembly in _context.GetAssemblies())
 			{
 				var copy = Store.GetAction(assembly) == AssemblyAction.Copy;
+				var link = Store.GetAction(assembly) == AssemblyAction.Link;
 				foreach (var type in assembly.AllDefinedTypes())
 				{
 					if (copy || Store.IsMarked(type))
@@ -49,6 +50,10 @@ namespace Mono.Linker.Steps
 						MarkField(field);
 					foreach (var method in type.Methods.Where(m => copy || Store.IsMarked(m)))
 						MarkMethod(method);
+					// A linked method whose body is not to be parsed while it is unmarked is a stub,
+					// which the sweep keeps: its signature is processed now, its body once it is marked.
+					foreach (var method in type.Methods.Where(m => link && m.HasBody && !Store.IsMarked(m) && !ShouldParseMethodBody(m)))
+						_queue.Enqueue(method);
 				}
 			}
 		}

@@ -15,7 +15,8 @@ namespace Lib {
 	public class Nothing { public int F; public void M() {} }
 	public class Members { public int a; public int b; public int c; public void M1(int x) {} public void M2() {} public void M3() {} public int P { get; set; } public int Q { get; set; } public event EventHandler E; public event EventHandler G; }
 	public class Featured { public void Tagged() {} }
-	public class Stubbed { public static void Force() { Console.WriteLine(""real""); } public static void IfNotUsedUsed() { Console.WriteLine(""real2""); } public static void IfNotUsedUnused() { Console.WriteLine(""real3""); } }
+	public class Stubbed { public static void Force() { Console.WriteLine(""real"" + new ForceBody()); } public static void IfNotUsedUsed() { Console.WriteLine(""real2"" + new UsedBody()); } public static void IfNotUsedUnused(UnusedArg a) { Console.WriteLine(""real3"" + new UnusedBody()); } public static void ForceUnused(ForceArg a) {} }
+	public class ForceBody {} public class UsedBody { public override string ToString() { return """"; } } public class UnusedArg {} public class UnusedBody {} public class ForceArg {}
 }";
 
 		static Linker WithLib(params string[] extra)
@@ -111,14 +112,15 @@ namespace Lib {
 			var linker = WithLib();
 			linker.Compile("app.exe", "class App { static void Main() { Lib.Stubbed.IfNotUsedUsed(); try { Lib.Stubbed.Force(); } catch (System.Exception e) { System.Console.WriteLine(e.Message); } } }", "-r:lib.dll");
 			linker.Write("stub.xml", Xml("", @"<type fullname=""Lib.Stubbed"">
-				<method name=""Force"" stub=""force"" /><method name=""IfNotUsedUsed"" stub=""ifnotused"" /><method name=""IfNotUsedUnused"" stub=""ifnotused"" />
+				<method name=""Force"" stub=""force"" /><method name=""IfNotUsedUsed"" stub=""ifnotused"" /><method name=""IfNotUsedUnused"" stub=""ifnotused"" /><method name=""ForceUnused"" stub=""force"" />
 				<method signature=""System.Void Nope()"" stub=""force"" /></type>"));
 
 			Assert.Equal(0, linker.Link("-d", ".", "-a", "app.exe", "-x", "stub.xml"));
 			Assert.Contains("Warning: T: Lib.Stubbed; M: System.Void Nope() could not be found", linker.Output);
 			Assert.Equal("real2\nError: called method that was explicitly stubbed by a link xml file\n", linker.RunProgram("out/app.exe"));
-			var unused = linker.Type("out/lib.dll", "Lib.Stubbed").Methods.Single(m => m.Name == "IfNotUsedUnused");
-			Assert.Equal("Error: called method that was explicitly stubbed by a link xml file", unused.Body.Instructions[0].Operand);
+			foreach (var unused in linker.Type("out/lib.dll", "Lib.Stubbed").Methods.Where(m => m.Name.EndsWith("Unused")))
+				Assert.Equal("Error: called method that was explicitly stubbed by a link xml file", unused.Body.Instructions[0].Operand);
+			Assert.Equal(new[] { "Lib.Stubbed", "Lib.UsedBody", "Lib.UnusedArg", "Lib.ForceArg" }, linker.Read("out/lib.dll").MainModule.Types.Skip(1).Select(t => t.FullName).ToArray());
 		}
 
 		[Fact]
