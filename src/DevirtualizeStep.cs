@@ -57,7 +57,7 @@ namespace AlreTro
                     var implementation = implementations.Single();
                     if (methodDefinition != implementation)
                     {
-                        callvirt.Operand = method.Module.ImportReference(implementation);
+                        callvirt.Operand = implementation;
                     }
                     _virtualCallsRemoved++;
                 }
