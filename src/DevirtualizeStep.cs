@@ -47,7 +47,7 @@ namespace AlreTro
                     if (methodDefinition == null)
                     {
                         Console.WriteLine("Unable to resolve: " + methodReference);
-                        break;
+                        continue;
                     }
                     if (!InvokingThisMethodCausesDynamicDispatch(methodDefinition))
                         continue;
@@ -99,7 +99,7 @@ namespace AlreTro
 
         static IEnumerable<MethodDefinition> MethodsIn(IEnumerable<AssemblyDefinition> assemblies)
         {
-            return assemblies.SelectMany(a => a.MainModule.Types).SelectMany(t => t.Methods);
+            return assemblies.SelectMany(a => a.MainModule.GetTypes()).SelectMany(t => t.Methods);
         }
     }
 }

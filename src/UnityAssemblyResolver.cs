@@ -86,7 +86,7 @@ namespace AlreTro
 			{
 				return name;
 			}
-			return Resolve(name).Name;
+			return Resolve(name)?.Name;
 		}
 	}
 }

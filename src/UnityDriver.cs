@@ -213,10 +213,10 @@ namespace AlreTro
 			if (LinkerOptions.EnableReport)
 			{
 				// The report goes to DependenciesFile, or to "linkreport.xml.gz" if that is not
-				// set. A relative name goes under Out, for example "deps.xml" with Out "build"
-				// gives "build/deps.xml". Any existing file is deleted first.
+				// set. A relative name goes under the output directory, for example "deps.xml" with
+				// Out "build" gives "build/deps.xml". Any existing file is deleted first.
 				var outputFileName = LinkerOptions.DependenciesFile != null ? LinkerOptions.DependenciesFile : "linkreport.xml.gz";
-				var outputPath = System.IO.Path.IsPathRooted(outputFileName) ? outputFileName.ToNPath() : LinkerOptions.Out.Combine(outputFileName);
+				var outputPath = System.IO.Path.IsPathRooted(outputFileName) ? outputFileName.ToNPath() : context.OutputDirectory.ToNPath().Combine(outputFileName);
 				outputPath.EnsureParentDirectoryExists();
 				outputPath.DeleteIfExists();
 				context.Tracer.Start(outputPath);

@@ -651,12 +651,12 @@ namespace AlreTro.Steps
                 if (CompilerServicesSupport.IsSetOptionAttribute(ca))
                     return true;
 
-                // With KeepUsedAttributeTypesOnly, ContextStatic is dropped on IL2CPP. Every other
+                // With KeepUsedAttributeTypesOnly, ContextStatic is kept on IL2CPP. Every other
                 // attribute falls through to the default rules.
                 if (_context.KeepUsedAttributeTypesOnly)
                 {
                     if (ca.AttributeType.FullName == "System.ContextStaticAttribute")
-                        return false;
+                        return true;
                 }
             }
             // This attribute is always kept, on every runtime.

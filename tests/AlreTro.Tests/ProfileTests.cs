@@ -46,7 +46,7 @@ namespace AlreTro.Tests
 		const string SecureLib = @"using System; using System.Security; using System.Security.Permissions;
 namespace Lib {
 	public class UnusedAttribute : Attribute {}
-	[Unused, PermissionSet(SecurityAction.Demand, Unrestricted = true)] public class Api { [SecurityCritical] public static int Get() { return 1; } }
+	[Unused, PermissionSet(SecurityAction.Demand, Unrestricted = true)] public class Api { [ContextStatic] public static int C; [SecurityCritical] public static int Get() { return 1 + C; } }
 }";
 
 		[Fact]
@@ -72,6 +72,9 @@ namespace Lib {
 			Assert.Equal(0, linker.Link("-a", "app.exe", "--used-attrs-only", "-o", "used"));
 			Assert.Empty(Attributes(linker.Type("used/lib.dll", "Lib.Api")));
 			Assert.Null(linker.Type("used/lib.dll", "Lib.UnusedAttribute"));
+			Assert.Empty(Attributes(linker.Type("used/lib.dll", "Lib.Api").Fields.Single()));
+			Assert.Equal(0, linker.Link("-a", "app.exe", "--used-attrs-only", "--dotnetruntime=il2cpp", "-o", "il2cpp"));
+			Assert.Equal(new[] { "ContextStaticAttribute" }, Attributes(linker.Type("il2cpp/lib.dll", "Lib.Api").Fields.Single()));
 		}
 
 		[Fact]

@@ -32,6 +32,8 @@ namespace AlreTro.Tests
 			Assert.Contains("Assembly: lib", sweep);
 			Assert.Contains("    Lib.Unreached", sweep);
 			Assert.Contains("        NeverCalled", sweep);
+			Assert.Equal(0, linker.Run("-a", "app.exe", "-d", Linker.ClassLibrary, "-l", "none", "--enable-report"));
+			Assert.NotEmpty(Edges(linker.Path_("output/linkreport.xml.gz")));
 		}
 
 		[Fact]
