@@ -14,13 +14,13 @@ namespace AlreTro
 
 		public AnnotationsDependency(Tracer tracer, object dep)
 		{
-			this._tracer = tracer;
-			this._tracer.Push(dep, true);
+			_tracer = tracer;
+			_tracer.Push(dep, true);
 		}
 
 		public void Dispose()
 		{
-			this._tracer.Pop();
+			_tracer.Pop();
 		}
 	}
 }

@@ -52,7 +52,7 @@ namespace AlreTro
 
 		public IEnumerable<KeyValuePair<IMetadataTokenProvider, StubAction>> StubbedTokens
 		{
-			get { return this.markStubbed; }
+			get { return markStubbed; }
 		}
 
 		/// <summary>

@@ -28,10 +28,9 @@ namespace AlreTro
 			// ignored and the first assembly cached under a name wins.
 			if (!base.AssemblyCache.TryGetValue(name.Name, out assemblyDefinition))
 			{
-				HashSet<string> unresolvedAssemblies = this._unresolvedAssemblies;
 				// A name that already failed while IgnoreUnresolved was set is not looked up again
 				// and resolves to null.
-				if (unresolvedAssemblies == null || !unresolvedAssemblies.Contains(name.Name))
+				if (_unresolvedAssemblies == null || !_unresolvedAssemblies.Contains(name.Name))
 				{
 					try
 					{
@@ -44,11 +43,11 @@ namespace AlreTro
 						{
 							throw;
 						}
-						if (this._unresolvedAssemblies == null)
+						if (_unresolvedAssemblies == null)
 						{
-							this._unresolvedAssemblies = new HashSet<string>();
+							_unresolvedAssemblies = new HashSet<string>();
 						}
-						this._unresolvedAssemblies.Add(name.Name);
+						_unresolvedAssemblies.Add(name.Name);
 					}
 				}
 			}
@@ -76,7 +75,7 @@ namespace AlreTro
 
 		IEnumerable<NPath> Unity.IL2CPP.Common.IAssemblyResolver.GetSearchDirectories()
 		{
-			return base.GetSearchDirectories().Select((string d) => new NPath(d));
+			return base.GetSearchDirectories().Select(d => new NPath(d));
 		}
 
 		public AssemblyNameReference ResolveName(AssemblyNameReference name)

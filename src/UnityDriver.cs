@@ -80,11 +80,11 @@ namespace AlreTro
 			using (UnityLinkContext defaultContext = GetDefaultContext(standardPipeline))
 			{
 				I18nAssemblies assemblies = I18nAssemblies.All;
-				ArrayList arrayList = new ArrayList();
-				ParseArguments(standardPipeline, defaultContext, arrayList, out assemblies);
+				ArrayList customSteps = new ArrayList();
+				ParseArguments(standardPipeline, defaultContext, customSteps, out assemblies);
 				// Custom steps are added after parsing, so they see the pipeline as the options
 				// left it.
-				foreach (string step in arrayList)
+				foreach (string step in customSteps)
 				{
 					Driver.AddCustomStep(standardPipeline, step);
 				}
@@ -215,7 +215,7 @@ namespace AlreTro
 				// The report goes to DependenciesFile, or to "linkreport.xml.gz" if that is not
 				// set. A relative name goes under the output directory, for example "deps.xml" with
 				// Out "build" gives "build/deps.xml". Any existing file is deleted first.
-				var outputFileName = LinkerOptions.DependenciesFile != null ? LinkerOptions.DependenciesFile : "linkreport.xml.gz";
+				var outputFileName = LinkerOptions.DependenciesFile != null ? LinkerOptions.DependenciesFile : ReportGenerationStep.CompressedReportFileName;
 				var outputPath = System.IO.Path.IsPathRooted(outputFileName) ? outputFileName.ToNPath() : context.OutputDirectory.ToNPath().Combine(outputFileName);
 				outputPath.EnsureParentDirectoryExists();
 				outputPath.DeleteIfExists();
@@ -285,7 +285,7 @@ namespace AlreTro
 		private void AddResolutionStep(Pipeline p, IStep resolveStep)
 		{
 			// Inserts before every LoadReferencesStep. The standard pipeline has exactly one.
-			foreach (var loadReferencesStep in (p.GetSteps().OfType<LoadReferencesStep>()))
+			foreach (var loadReferencesStep in p.GetSteps().OfType<LoadReferencesStep>())
 			{
 				p.AddStepBefore(loadReferencesStep, resolveStep);
 			}

@@ -145,7 +145,7 @@ namespace AlreTro.Steps {
                         ProcessAssembly(assembly, iterator);
                 } catch (AssemblyResolutionException ex) {
                     if (!GetIgnoreIfMissing(iterator.Current)) {
-                        var msg = ((object)_file == null)
+                        var msg = (_file == null)
                             //Resource case
                             ? string.Format("Unable to find the file for the assembly named '{0}'. Should this assembly be in the project? Use the 'ignoreIfMissing=\"1\"' attribute if this assembly may not always exist.", name)
                             : string.Format("Unable to find the file for the assembly named '{0}' specified in link file '{1}'. Should this assembly be in the project? Use the 'ignoreIfMissing=\"1\"' attribute if this assembly may not always exist.", name, _file);
@@ -350,11 +350,11 @@ namespace AlreTro.Steps {
             }
 
             public void AddRemovedMethod(MethodDefinition method) {
-                this.AddMemberElementToTable(TypeToMethods, method, m => m.GetFullName());
+                AddMemberElementToTable(TypeToMethods, method, m => m.GetFullName());
             }
 
             public void AddRemovedField(FieldDefinition field) {
-                this.AddMemberElementToTable(TypeToFields, field);
+                AddMemberElementToTable(TypeToFields, field);
             }
 
             /// <summary>

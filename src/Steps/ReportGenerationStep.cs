@@ -29,8 +29,8 @@ namespace AlreTro.Steps
 
         void WriteAttributeLog()
         {
-            var tempKeptAttributesPath = Context.OutputDirectory.ToNPath().Combine("KeptAttributes.log");
-            using (var writer = new StreamWriter((string)tempKeptAttributesPath))
+            var keptAttributesPath = Context.OutputDirectory.ToNPath().Combine("KeptAttributes.log");
+            using (var writer = new StreamWriter(keptAttributesPath))
             {
                 foreach (var assembly in Context.GetAssemblies())
                 {
@@ -63,10 +63,10 @@ namespace AlreTro.Steps
             NPath compressedReport = Tracer.DependenciesFileName.ToNPath();
             NPath decompressedReport = compressedReport;
 
-            if (Path.GetExtension((string)compressedReport) == ".gz")
+            if (Path.GetExtension(compressedReport) == ".gz")
             {
                 decompressedReport = compressedReport.Parent.Combine(compressedReport.FileNameWithoutExtension);
-                if (!File.Exists((string)compressedReport))
+                if (!File.Exists(compressedReport))
                     throw new FileNotFoundException(string.Format("Expected the compressed report file to exist at {0}", compressedReport));
                 using (FileStream fileToDecompress = File.OpenRead(compressedReport.ToString()))
                 using (GZipStream decompressionStream = new GZipStream(fileToDecompress, CompressionMode.Decompress))

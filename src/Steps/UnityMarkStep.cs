@@ -32,13 +32,13 @@ namespace AlreTro.Steps
 
         public WindowsRuntimeProjections WindowsRuntimeProjections
         {
-            get { return ((UnityLinkContext)_context).WindowsRuntimeProjections; }
+            get { return Context.WindowsRuntimeProjections; }
         }
 
 
         public UnityAnnotationStore Annotations
         {
-            get { return (UnityAnnotationStore)_context.Annotations; }
+            get { return Context.Annotations; }
         }
 
         protected override void MarkMethods(TypeDefinition type)
@@ -514,8 +514,8 @@ namespace AlreTro.Steps
         {
             // The assembly of an unresolved type is still marked so stubs can be added for it
             // later.
-            AddUnresolvedStubsStep.MarkAssemblyOfType(((UnityLinkContext)_context), reference);
-            ((UnityLinkContext)_context).AddUnresolvedType(reference);
+            AddUnresolvedStubsStep.MarkAssemblyOfType(Context, reference);
+            Context.AddUnresolvedType(reference);
         }
 
         protected override void HandleUnresolvedMethod(MethodReference reference)
@@ -538,7 +538,7 @@ namespace AlreTro.Steps
                     _missingAbstractClassMethods.Add(reference);
             }
 
-            ((UnityLinkContext)_context).AddUnresolvedMethod(reference);
+            Context.AddUnresolvedMethod(reference);
         }
 
         protected override void ProcessMethod(MethodDefinition method)
@@ -560,17 +560,17 @@ namespace AlreTro.Steps
                     // module's type system.
                     var backingTypeRef = new TypeReference("System.Collections.ObjectModel", backingType, type.Module, type.Module.TypeSystem.Void.Scope);
                     var backingTypeDefinition = backingTypeRef.Resolve();
-                    foreach (var method2 in backingTypeDefinition.Methods)
+                    foreach (var methodOnBackingType in backingTypeDefinition.Methods)
                     {
                         // Only the one-argument instance constructors are considered. These are
                         // the ones that wrap an existing collection.
-                        if (!method2.HasThis || !method2.IsConstructor)
+                        if (!methodOnBackingType.HasThis || !methodOnBackingType.IsConstructor)
                             continue;
-                        if (method2.Parameters.Count != 1)
+                        if (methodOnBackingType.Parameters.Count != 1)
                             continue;
-                        var resolvedParamType = method2.Parameters[0].ParameterType.Resolve();
+                        var resolvedParamType = methodOnBackingType.Parameters[0].ParameterType.Resolve();
                         if (resolvedParamType.Namespace == "System.Collections.Generic" && resolvedParamType.Name == backingTypeInterface)
-                            MarkMethod(method2);
+                            MarkMethod(methodOnBackingType);
                     }
                 }
             }
@@ -600,10 +600,9 @@ namespace AlreTro.Steps
                 // This is an explicit dependency taken by the Il2Cpp plugin to projected WinRT Methods. If we strip these methods we effectively strip the internal
                 // plugin.
                 var icommandHelperRef = new TypeReference("Windows.UI.Xaml.Input", "ICommandEventHelper", type.Module, new AssemblyNameReference("System.Runtime.WindowsRuntime.UI.Xaml", new Version(4, 0, 0, 0)));
-                TypeDefinition icommandHelper;
                 try
                 {
-                    icommandHelper = icommandHelperRef.Resolve();
+                    var icommandHelper = icommandHelperRef.Resolve();
                     if (icommandHelper != null)
                         MarkMethods(icommandHelper);
                 }
